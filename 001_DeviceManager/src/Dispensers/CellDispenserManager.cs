@@ -70,5 +70,14 @@ namespace DeviceManager.Dispensers
 
         public bool ReadCardBarcodeRequired => false;
 
+        /// <summary>
+        /// The device has no retain command and no barcode reader, so these do nothing.
+        /// </summary>
+        public void Retain()
+        {
+        }
+
+        public bool ReadCardBarcode() => false;
+
     }
 }
