@@ -18,7 +18,7 @@ namespace PosTerminal
 
         public static PosOperationStatus GetState(string text)
         {
-            return text != null && States.TryGetValue(text, out var state) ? state : PosOperationStatus.Idle;
+            return States.TryGetValue(text, out var state) ? state : PosOperationStatus.Idle;
         }
     }
 }

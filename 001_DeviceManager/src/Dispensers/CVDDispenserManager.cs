@@ -33,7 +33,7 @@ namespace DeviceManager.Dispensers
 
         public bool Release()
         {
-            return SendCommand(() => _deviceManager.Device.Release(), out _, false);
+            return SendCommand(() => _deviceManager.Device.Release(), out _, closePort: false);
         }
 
         public bool Filled => _deviceManager.Device.Filled;

@@ -51,7 +51,7 @@ namespace DeviceManager.Pos
 
         public bool Ping()
         {
-            return SendCommand(() => DeviceManager.Device.Ping(), out _, false);
+            return SendCommand(() => DeviceManager.Device.Ping(), out _, closePort: false);
         }
 
         public bool Open()
@@ -100,7 +100,7 @@ namespace DeviceManager.Pos
 
         public bool CheckConnection()
         {
-            return SendCommand(() => DeviceManager.Device.CheckConnection(60), out _, false);
+            return SendCommand(() => DeviceManager.Device.CheckConnection(60), out _, closePort: false);
         }
 
         public string GetModel()

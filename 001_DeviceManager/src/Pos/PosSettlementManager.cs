@@ -78,7 +78,7 @@ namespace DeviceManager.Pos
                     eventCode = result ? EventCode.PosSettlementSuccess : EventCode.PosSettlementFailed;
                     message = result ? "Ok" : "Settlement operation failed";
                     return result;
-                }, out settlementSent, false);
+                }, out settlementSent, closePort: false);
             }
             catch (Exception e)
             {
