@@ -50,7 +50,7 @@ namespace Tests
 
         [Theory]
         [MemberData(nameof(Drivers))]
-        public void AbortFromAnotherThreadEndsThePurchaseUnpaid(IPosDevice driver)
+        public async Task AbortFromAnotherThreadEndsThePurchaseUnpaid(IPosDevice driver)
         {
             using (var payments = Terminals.Payments(driver))
             {
@@ -63,11 +63,12 @@ namespace Tests
                 var purchase = Task.Run(() => payments.Purchase(5m, 0m));
                 var sawCard = waitingForCard.WaitOne(5000);
                 payments.Abort();
+                var result = await purchase;
                 // A purchase that the abort missed keeps the terminal until it is confirmed.
-                if (purchase.Result.Success) payments.Confirm(purchase.Result.PaymentInfo);
+                if (result.Success) payments.Confirm(result.PaymentInfo);
 
                 Assert.True(sawCard);
-                Assert.False(purchase.Result.Success);
+                Assert.False(result.Success);
                 Assert.False(payments.IsBusy);
             }
         }
