@@ -32,6 +32,7 @@ namespace DeviceManager.Dispensers
             _deviceManager = deviceManager;
             _barcodeReader = barcodeReader;
             _clientServiceManager = clientServiceManager;
+            _deviceManager.Device.StatusChanged += (sender, e) => _newStatusOccured.Set();
         }
 
         public void Dispose()
