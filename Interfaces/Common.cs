@@ -1,6 +1,6 @@
 /*
  * Contracts of the kiosk program that are not tied to one device: the service parameters a
- * manager reads by name, and the stage at which an element is initialized.
+ * manager reads by name, the stage at which an element is initialized, and the barcode scanner.
  */
 namespace Interfaces
 {
