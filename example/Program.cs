@@ -48,8 +48,12 @@ namespace Example
                 var purchase = payments.Purchase(decimal.Parse(args[1], CultureInfo.InvariantCulture),
                     decimal.Parse(args[2], CultureInfo.InvariantCulture));
                 Print("Purchase", purchase);
-                var result = purchase.Success ? payments.Confirm(purchase.PaymentInfo) : purchase;
-                if (purchase.Success) Print("Confirm", result);
+                var result = purchase;
+                if (purchase.Success)
+                {
+                    result = payments.Confirm(purchase.PaymentInfo);
+                    Print("Confirm", result);
+                }
                 foreach (var key in PosDataKeys.PaymentInfoKeys)
                 {
                     Console.WriteLine($"  {key} = {result.PaymentInfo?.Value(key)}");

@@ -33,7 +33,7 @@ namespace AXECR98Lib
         public uint LastTrxTotalAmount { get; private set; }
         public uint LastTrxAddAmount { get; }
         public int SalesCount { get; private set; }
-        public int TotalTrxCount { get; private set; }
+        public int TotalTrxCount => SalesCount + RefundsCount;
         public int RefundsCount { get; }
         public uint InvoceNumber { get; private set; }
         public int CurrencyCode { get; private set; }
@@ -139,7 +139,7 @@ namespace AXECR98Lib
             {
                 if (!_open) return NoConnection;
                 LastTrxTotalAmount = _salesAmount;
-                SalesCount = TotalTrxCount = _salesCount;
+                SalesCount = _salesCount;
                 _salesAmount = 0;
                 _salesCount = 0;
                 return Approved;
