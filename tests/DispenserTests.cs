@@ -95,15 +95,19 @@ namespace Tests
         [InlineData(1, "", "read[cardNo]", 200, 1)]
         [InlineData(1, "4820000000017", "read", 200, 1)]
         [InlineData(1, "4820000000017", "read[cardNo]", 3500, 1)]
+        [InlineData(1, "4820000000017", null, 200, 1)]
         public void SyncotekRetainsACardItCannotRead(int cards, string barcode, string action, int moveMilliseconds, int retained)
         {
             var device = new SyncotekDispenser(cards, moveMilliseconds);
             var client = new ClientServiceManager();
             using (var manager = SyncotekManager(device, client, action, barcode))
             {
+                Assert.Equal(action != null, manager.ReadCardBarcodeRequired);
                 Assert.False(manager.ReadCardBarcode());
                 Assert.Equal(retained, device.CardsRetained);
                 Assert.False(client.CurrentItem.HasVariable("cardNo"));
+                Assert.False(manager.Release());
+                Assert.Equal(0, device.CardsGiven);
             }
         }
 

@@ -121,6 +121,36 @@ namespace Tests
         }
 
         [Fact]
+        public async Task PingHoldsTheTerminalUntilItIsAnswered()
+        {
+            var settings = Terminals.Settings();
+            using (var payments = new DeviceManager.Pos.PosPaymentManager(new Stubs.EventLog(), settings, Terminals.SearchManager(settings, new PosVerifone())))
+            {
+                Assert.True(payments.Open());
+                settings.Settings.DeviceSettings.PosCommandDelaySeconds = 2;
+                var ping = Task.Run(() => payments.Ping());
+                Thread.Sleep(500);
+
+                Assert.True(payments.IsBusy);
+                Assert.True(await ping);
+                Assert.False(payments.IsBusy);
+            }
+        }
+
+        [Fact]
+        public void VerifoneConfirmAndSettlementReportTheTerminalsOwnAnswer()
+        {
+            var verifone = new PosVerifone();
+            verifone.TryCreateLib(false);
+            Assert.True(verifone.Open(1, 10) && verifone.OpenPing());
+            Assert.True(verifone.Purchase(1m, 0m));
+            Assert.True(verifone.Confirm());
+            Assert.False(verifone.Confirm());
+            verifone.Close();
+            Assert.False(verifone.Settlement());
+        }
+
+        [Fact]
         public void VerifoneCheckConnectionSeesTheApprovalText()
         {
             using (var payments = Terminals.Payments(new PosVerifone()))

@@ -3,6 +3,7 @@
  * on demand, and the branches by which Initialize plans the automatic settlement.
  */
 using System;
+using System.Threading;
 using DeviceManager.Pos;
 using Interfaces.DB;
 using Interfaces.Event;
@@ -71,6 +72,22 @@ namespace Tests
             {
                 Assert.True(manager.Initialize());
                 Assert.Equal(settlesNow, LastSuccess(log) != last);
+            }
+        }
+
+        [Fact]
+        public void UninitializeCancelsThePlannedSettlement()
+        {
+            var last = new EventLogEntry(EventSource.PosTerminal, EventCode.PosSettlementSuccess, "Ok", DateTime.UtcNow.AddSeconds(-1));
+            var log = new EventLog(last);
+            var settings = AutoSettlement();
+            settings.Settings.DeviceSettings.AutoSettlementPeriodMinutes = 2 / 60.0;
+            using (var manager = Manager(log, settings))
+            {
+                Assert.True(manager.Initialize());
+                manager.Uninitialize();
+                Thread.Sleep(2000);
+                Assert.Same(last, LastSuccess(log));
             }
         }
 

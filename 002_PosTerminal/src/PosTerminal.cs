@@ -246,8 +246,17 @@ namespace PosTerminal
         public bool Ping()
         {
             if (!IsInitialized) return false;
-            // While busy it reports true without sending anything, because the gate is held.
-            return IsBusy || this.SendCommandThrottle(() => _basePos.Ping());
+            // While busy it reports true without sending anything, because the gate is held;
+            // otherwise it holds the gate itself until the ping is answered.
+            if (!OperationResetEvent.WaitOne(0)) return true;
+            try
+            {
+                return this.SendCommandThrottle(() => _basePos.Ping());
+            }
+            finally
+            {
+                OperationResetEvent.Set();
+            }
         }
 
         public DeviceType DeviceType => _basePos.DeviceType;

@@ -214,6 +214,7 @@ namespace PosTerminal
         {
             try
             {
+                ResponseEvent.Reset();
                 _lib.PosConfirm();
                 var isError = WaitResponse(out var code);
                 if (!isError)
@@ -245,10 +246,10 @@ namespace PosTerminal
             ResponseEvent.Reset();
             _lib.PosSettleReported();
             var isError = WaitResponse(out var code);
-            // After a timely response it returns true, whatever the code.
+            // After a timely response the totals are read, and the result is true only for code 0.
             if (!isError) return false;
             CollectTotals();
-            return true;
+            return code == OkResult;
         }
 
         public override PaymentInfo CollectPaymentInfo(PaymentInfo cardInfo)
@@ -291,8 +292,8 @@ namespace PosTerminal
             {
                 TotalsDebitAmt = _lib.LastTrxAmount, 
                 TotalsDebitNum = (uint)_lib.SalesCount,
-                TotalsCreditNum = _lib.LastTrxTotalAmount, 
-                TotalsCreditAmt = (uint)_lib.TotalTrxCount, 
+                TotalsCreditNum = (uint)_lib.TotalTrxCount, 
+                TotalsCreditAmt = _lib.LastTrxTotalAmount, 
                 TotalsCancelledAmt = _lib.LastTrxAddAmount, 
                 TotalsCancelledNum = (uint)_lib.RefundsCount
             };

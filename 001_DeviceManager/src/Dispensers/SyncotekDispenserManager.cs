@@ -78,9 +78,8 @@ namespace DeviceManager.Dispensers
 
         public bool Release()
         {
-            // Returns true whatever the move command or the port opening reports.
-            SendCommand(() => _deviceManager.Device.MoveCardToClientSection(), out _);
-            return true;
+            // False when the port cannot be opened or the move command fails.
+            return SendCommand(() => _deviceManager.Device.MoveCardToClientSection(), out _);
         }
 
         public bool Filled => _deviceManager.Device.Filled;
@@ -90,7 +89,7 @@ namespace DeviceManager.Dispensers
         /// <summary>
         /// True when the action variable contains read anywhere, as in read[cardNo].
         /// </summary>
-        public bool ReadCardBarcodeRequired => _clientServiceManager.CurrentItem.HasVariable("action") && _clientServiceManager.CurrentItem["action"].ToString().Contains("read");
+        public bool ReadCardBarcodeRequired => _clientServiceManager.CurrentItem.HasNotNullVariable("action") && _clientServiceManager.CurrentItem["action"].ToString().Contains("read");
 
         public void Retain()
         {

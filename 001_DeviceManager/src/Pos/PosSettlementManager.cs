@@ -28,7 +28,7 @@ namespace DeviceManager.Pos
 
         /// <summary>
         /// The timer is static, so all instances share one pending timer, and PlanNextSettlement
-        /// disposes the previous one before creating the next.
+        /// disposes the previous one before creating the next; Uninitialize disposes it too.
         /// </summary>
         private static Timer RegularSettlementTimer;
 
@@ -58,6 +58,7 @@ namespace DeviceManager.Pos
 
         public void Uninitialize()
         {
+            RegularSettlementTimer?.Dispose();
             IsInitialized = false;
         }
 
