@@ -72,7 +72,7 @@ namespace DeviceManager
         /// <summary>
         /// Обработать
         /// </summary>
-        static Boolean Process(string ipProcName, string path)
+        static Boolean Process(string procName, string path)
         {
             // Load DLL to the memory
             IntPtr ip_dl = LoadLibrary(path);
@@ -85,7 +85,7 @@ namespace DeviceManager
             }
             // Get Proc Address for either
             // DllRegisterServer or DllUnregiseterServer
-            IntPtr ip_proc = GetProcAddress(ip_dl, ipProcName);
+            IntPtr ip_proc = GetProcAddress(ip_dl, procName);
             if (ip_proc == IntPtr.Zero)
             {
                 Console.WriteLine("Unable to get required API from DLL.");

@@ -33,7 +33,7 @@ namespace PosTerminal
         public abstract string GetModel();
         public abstract string GetSerial();
         public abstract void Abort();
-        public abstract bool Purchase(decimal sum, decimal amount);
+        public abstract bool Purchase(decimal sum, decimal commissionSum);
         public abstract bool Confirm();
         public abstract bool CheckConnection(int timeout);
         public abstract bool Settlement();

@@ -27,13 +27,13 @@ namespace PosTerminal
         private ECRCommXLib.BPOS1LibClass _lib;
 
         private const byte MerchantId = 1;
-        private const int LBaudRate = 115200;
+        private const int BaudRate = 115200;
         private const byte OkResult = 0;
 
         /// <summary>
         /// Poll interval for both the result wait and the status thread.
         /// </summary>
-        private const int ReadTimeoutMilliseconds = 50;
+        private const int PollIntervalMilliseconds = 50;
         
         private bool _isInitialized;
         public override bool IsInitialized => _isInitialized;
@@ -84,7 +84,7 @@ namespace PosTerminal
             _waitOperationTimeoutSeconds = waitOperationTimeoutSeconds;
             
             // The outcome is read from LastResult afterwards, not from this call.
-            _lib.CommOpen(comPortNumber, LBaudRate);
+            _lib.CommOpen(comPortNumber, BaudRate);
             return WaitResultEx() == OkResult;
         }
 
@@ -179,7 +179,7 @@ namespace PosTerminal
             timer.Start();
             while (_lib.LastResult == 2 && timer.Elapsed < TimeSpan.FromSeconds(timeout.Value))
             {
-                Thread.Sleep(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds));
+                Thread.Sleep(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
             }
                 
             timer.Stop();
@@ -197,7 +197,7 @@ namespace PosTerminal
                 if (Enum.IsDefined(typeof(PosOperationStatus), code))
                     state = (PosOperationStatus) code;
                 CheckStateChanged(state);
-                Thread.Sleep(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds));
+                Thread.Sleep(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
             }
         }
 

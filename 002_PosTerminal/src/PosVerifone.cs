@@ -190,10 +190,10 @@ namespace PosTerminal
                 // 12.84.
                 _lib.PosPurchase((double)(sum + commissionSum), 0);
 
-                var isError = WaitResponse(out var code);
+                var responded = WaitResponse(out var code);
                 // WaitResponse returns true when the completion event came in time, so false here
                 // means a timeout.
-                if (!isError)
+                if (!responded)
                 {
                     return false;
                 }
@@ -216,8 +216,8 @@ namespace PosTerminal
             {
                 ResponseEvent.Reset();
                 _lib.PosConfirm();
-                var isError = WaitResponse(out var code);
-                if (!isError)
+                var responded = WaitResponse(out var code);
+                if (!responded)
                 {
                     return false;
                 }
@@ -245,9 +245,9 @@ namespace PosTerminal
         {
             ResponseEvent.Reset();
             _lib.PosSettleReported();
-            var isError = WaitResponse(out var code);
+            var responded = WaitResponse(out var code);
             // After a timely response the totals are read, and the result is true only for code 0.
-            if (!isError) return false;
+            if (!responded) return false;
             CollectTotals();
             return code == OkResult;
         }
@@ -299,18 +299,18 @@ namespace PosTerminal
             };
         }
 
-        private bool WaitResponse(out uint autCode, int? timeoutSec = null)
+        private bool WaitResponse(out uint authCode, int? timeoutSec = null)
         {
             // When no timeout is given, the one stored by Open is used.
             if(timeoutSec == null) timeoutSec = _waitOperationTimeoutSeconds;
             if (ResponseEvent.WaitOne(TimeSpan.FromSeconds(timeoutSec.Value)))
             {
-                autCode = AuthCode;
+                authCode = AuthCode;
                 return true;
             }
 
             // У Verifone иногда таймаут, поэтому присваиваем параметру произвольный код.
-            autCode = AuthCode == 0 ?
+            authCode = AuthCode == 0 ?
                 CustomFailedAuthCode : // Значение 0 = успех, поэтому для таймаута делаем код ошибки
                 AuthCode;
             // After a timeout the event is left set until the next command resets it.
