@@ -137,7 +137,7 @@ namespace PosTerminal
             // 1284, and the cast drops any fraction below that.
             _lib.Purchase(
                 (uint)((sum + commissionSum) * 100),
-                OkResult, // byCurrencyType
+                0, // byCurrencyType
                 1); // byAddData
             // A purchase waits twice the configured timeout, e.g. 60 seconds when Open was given
             // 30.
@@ -154,13 +154,13 @@ namespace PosTerminal
 
         public override bool CheckConnection(int timeout)
         {
-            _lib.CheckConnection(1);
+            _lib.CheckConnection(MerchantId);
             return WaitResultEx(timeout: timeout) == OkResult;
         }
 
         public override bool Settlement()
         {
-            _lib.Settlement(1);
+            _lib.Settlement(MerchantId);
             return WaitResultEx() == OkResult;
         }
         

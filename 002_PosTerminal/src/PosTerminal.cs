@@ -145,8 +145,7 @@ namespace PosTerminal
             try
             {
                 OperationResetEvent.WaitOne();
-                var result = this.SendCommandThrottle(() => _basePos.GetSerial());
-                return result;
+                return this.SendCommandThrottle(() => _basePos.GetSerial());
             }
             finally
             {

@@ -89,8 +89,7 @@ namespace DeviceManager.Pos
             Logger.Info("Performing Settlement Finished");
             // When the port could not be opened, settlementSent is false, the event is a failure
             // with no message, and the retry comes after one minute.
-            var result1 = SettlementPerformed(settlementSent, eventCode, message);
-            return result1;
+            return SettlementPerformed(settlementSent, eventCode, message);
         }
 
         private void RegularSettlement()
